@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Core.Logging.Interpolation;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using PerformanceTrafficControl.Core;

@@ -93,6 +93,12 @@ internal sealed class TrafficControlConfig
 			defaultValue: 1f,
 			description: "Corpse decay delay used while adaptive pressure is High or Critical. Values below 1 second are raised for animation safety.");
 
+		EnemyModelSkinQualityUnderPressure = config.Bind(
+			section: "Performance.EnemyVisuals",
+			key: "ModelSkinQualityUnderPressure",
+			defaultValue: 0,
+			description: "Enemy skin quality while adaptive pressure is High or Critical: 0 leaves it alone, 1, 2 or 4 bones.");
+
 		VegetationOptimizationEnabled = config.Bind(
 			section: "Performance.Vegetation",
 			key: "Enabled",
@@ -240,6 +246,7 @@ internal sealed class TrafficControlConfig
 	internal ConfigEntry<bool> EnemyVisualOptimizationEnabled { get; }
 	internal ConfigEntry<int> MaximumRagdollsUnderPressure { get; }
 	internal ConfigEntry<float> CorpseDecaySecondsUnderPressure { get; }
+	internal ConfigEntry<int> EnemyModelSkinQualityUnderPressure { get; }
 	internal ConfigEntry<bool> VegetationOptimizationEnabled { get; }
 	internal ConfigEntry<bool> VegetationFreezeAnimationUnderPressure { get; }
 	internal ConfigEntry<float> VegetationHighVisibleUpdateHz { get; }

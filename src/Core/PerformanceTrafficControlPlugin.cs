@@ -13,9 +13,9 @@ namespace PerformanceTrafficControl.Core
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class PerformanceTrafficControlPlugin : BasePlugin
     {
-        private const string PluginGuid = "velmelia.gtfo.performance.trafficcontrol";
-        private const string PluginName = "Performance Traffic Control";
-        private const string PluginVersion = "0.2.4";
+        private const string PluginGuid = PluginInfo.Guid;
+        private const string PluginName = PluginInfo.Name;
+        private const string PluginVersion = PluginInfo.Version;
 
         private TrafficControlModuleHost _moduleHost;
         private TrafficControlRuntimeDriver _runtimeDriver;

@@ -4,7 +4,6 @@ using System.Threading;
 using HarmonyLib;
 using IRF;
 using LevelGeneration;
-using Il2CppInterop.Runtime.Injection;
 using PerformanceTrafficControl.Core;
 using PerformanceTrafficControl.Modules;
 using PerformanceTrafficControl.Optimization;

@@ -5,6 +5,10 @@ using PerformanceTrafficControl.Core;
 
 namespace PerformanceTrafficControl.Optimization;
 
+/// <summary>
+/// Every hook except the decay prefix runs through RunSafe, so one failure is logged and never
+/// breaks the game method.
+/// </summary>
 [HarmonyPatch]
 internal static class EnemyVisualPatches
 {

@@ -13,7 +13,8 @@ namespace PerformanceTrafficControl.Optimization;
 /// <summary>
 /// Per-enemy cache of renderers with their original shadow mode and skin quality, so pressure
 /// overrides can be undone exactly. Entries are keyed in Enemies by instance id, not by this
-/// object.
+/// object. Pressure mode turns off shadows and caps ragdolls, then puts the cached values back
+/// once pressure eases, the level ends or the feature is disabled.
 /// </summary>
 internal static class EnemyVisualRuntime
 {
@@ -246,6 +247,10 @@ internal static class EnemyVisualRuntime
 
     private static readonly Dictionary<ulong, EnemyVisualState> Enemies = new Dictionary<ulong, EnemyVisualState>();
     private static readonly Dictionary<ulong, RagdollState> Ragdolls = new Dictionary<ulong, RagdollState>();
+    /// <summary>
+    /// Oldest ragdoll first; trimming removes from the front, so keys must be re-appended when a
+    /// ragdoll is re-enabled.
+    /// </summary>
     private static readonly LinkedList<ulong> RagdollOrder = new LinkedList<ulong>();
     private static TrafficControlConfig s_config;
     private static bool s_levelActive;
@@ -331,6 +336,8 @@ internal static class EnemyVisualRuntime
         }
 
         SetActiveState(state, IsActiveEnemy(enemy));
+        // Enemies spawned during pressure get the overrides at once instead of waiting for the
+        // next pressure transition.
         if (s_pressureActive)
         {
             state.ApplyPressureOverrides();

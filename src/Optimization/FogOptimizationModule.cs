@@ -3,6 +3,10 @@ using PerformanceTrafficControl.Modules;
 
 namespace PerformanceTrafficControl.Optimization;
 
+/// <summary>
+/// Only forwards lifecycle calls to FogOptimizationRuntime; the fog patches are applied once,
+/// during Initialize.
+/// </summary>
 internal sealed class FogOptimizationModule : TrafficControlModuleBase
 {
     public override string Name => "Adaptive volumetric fog traffic control";

@@ -1,3 +1,4 @@
+using HarmonyLib;
 using PerformanceTrafficControl.Modules;
 
 namespace PerformanceTrafficControl.Optimization;
