@@ -25,6 +25,10 @@ public sealed class StandInHost
     public PerformanceTrafficControlPlugin Plugin { get; }
     public StandInLevel Level { get; set; }
 
+    /// <summary>Shares of the frame time that the CPU and the GPU take.</summary>
+    public double CpuShare { get; set; } = 0.6;
+    public double GpuShare { get; set; } = 0.9;
+
     /// <summary>Each distinct exception a game or engine call threw, with how often.</summary>
     public Dictionary<string, int> Exceptions { get; } = new();
 
@@ -34,7 +38,7 @@ public sealed class StandInHost
         Time.unscaledDeltaTime = seconds;
         Time.unscaledTime += seconds;
         Time.realtimeSinceStartup += seconds;
-        FrameTimingManager.Latest = new FrameTiming { cpuFrameTime = seconds * 600d, gpuFrameTime = seconds * 900d };
+        FrameTimingManager.Latest = new FrameTiming { cpuFrameTime = seconds * 1000d * CpuShare, gpuFrameTime = seconds * 1000d * GpuShare };
         foreach (MonoBehaviour component in Plugin.Components) Send(component, "Update");
         Level?.Frame(seconds, this);
     }

@@ -33,6 +33,39 @@ public sealed class PluginFixture
         _log.GetStringBuilder().Clear();
         return text;
     }
+
+    /// <summary>Sets a config entry as a player or a config manager would; disposing puts it back.</summary>
+    public IDisposable Set<T>(string section, string key, T value)
+    {
+        var entry = Host.Plugin.Config.Bind(section, key, value, string.Empty);
+        T previous = entry.Value;
+        entry.Value = value;
+        return new Undo(() => entry.Value = previous);
+    }
+
+    /// <summary>Builds a level, enters it and plays its first frame.</summary>
+    public StandInLevel EnterLevel()
+    {
+        LeaveLevel();
+        var level = new StandInLevel();
+        Host.Level = level;
+        level.Enter();
+        Host.Frame(1f / 60f);
+        return level;
+    }
+
+    public void LeaveLevel()
+    {
+        if (Host.Level == null) return;
+        Host.Level.Leave();
+        Host.Frame(1f / 60f);
+        Host.Level = null;
+    }
+
+    private sealed class Undo(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
 }
 
 [CollectionDefinition("Plugin")]
