@@ -9,9 +9,9 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppList = Il2CppSystem.Collections.Generic;
 
-public enum eGameStateName { Startup, Lobby, Generating, InLevel, AfterLevel }
+public enum eGameStateName { Lobby, InLevel, AfterLevel }
 
-public enum eDimensionIndex { Reality, Dimension1, Dimension2 }
+public enum eDimensionIndex { Reality }
 
 public static class GameStateManager
 {

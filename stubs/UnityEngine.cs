@@ -121,12 +121,10 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        private static int s_qualityLevel;
-
         public static int vSyncCount { get; set; }
 
-        public static int GetQualityLevel() => s_qualityLevel;
-        public static void SetQualityLevel(int index) => s_qualityLevel = index;
+        /// <summary>The stand-in runs at the first quality level.</summary>
+        public static int GetQualityLevel() => 0;
     }
 
     public static class Mathf
@@ -188,5 +186,5 @@ namespace UnityEngine.Rendering
 {
     public sealed class CommandBuffer;
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }

@@ -35,7 +35,7 @@ public sealed class BenchmarkTests(PluginFixture plugin)
     [InlineData("  ptc_baseline_run now", "Scenario=BaselineService Event=Start")]
     [InlineData("PTC_GARDENS_RUNX", null)]
     [InlineData("   ", null)]
-    public void OnlyTheFirstWordOfATerminalLineStartsARun(string line, string marker)
+    public void OnlyTheFirstWordOfATerminalLineStartsARun(string line, string? marker)
     {
         var level = plugin.EnterLevel();
         plugin.TakeLog();
