@@ -82,9 +82,10 @@ public sealed class StandInLevel
         host.Call(() => Volume.CollectCommands(_commands));
         foreach (FogSphereHandler sphere in FogSpheres) host.Call(sphere.Update);
         host.Call(Repeller.Update);
-        foreach (InstancedRenderFeature feature in Features)
+        for (int i = 0; i < Features.Count; i++)
         {
-            host.Call(Controllers.First(controller => controller.m_target == feature).Update);
+            InstancedRenderFeature feature = Features[i];
+            host.Call(Controllers[i].Update);
             host.Call(feature.LateUpdate);
             host.Call(() => feature.Renderer.Update(deltaTime, Camera));
             host.Call(() => feature.Renderer.Draw(Camera));
