@@ -103,10 +103,15 @@ internal static class EnemyVisualRuntime
             {
                 RendererEntry entry = _renderers[i];
                 Renderer renderer = entry.Renderer;
-                // Renderers already Off are skipped and keep the mode captured at construction, so
-                // restore leaves them as they were.
+                // Renderers already Off are skipped; on the first pass they record Off, so restore
+                // leaves them off even when the game turned them off after capture.
                 if (renderer == null || renderer.shadowCastingMode == ShadowCastingMode.Off)
                 {
+                    if (renderer != null && !_shadowsSuppressed)
+                    {
+                        entry.ShadowMode = ShadowCastingMode.Off;
+                    }
+
                     continue;
                 }
 
