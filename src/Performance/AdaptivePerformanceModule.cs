@@ -174,9 +174,9 @@ internal sealed class AdaptivePerformanceModule : TrafficControlModuleBase
 
     public override void OnLevelExited()
     {
-        // float.MaxValue with a forced write saves the baseline on every exit, whatever the timer
-        // says.
-        PersistLearnedProfile(float.MaxValue, forceWrite: true);
+        // A forced write saves the baseline on every exit, whatever the timer says; the next
+        // routine save is due one interval later.
+        PersistLearnedProfile(Time.unscaledTime, forceWrite: true);
         SetLevel(PerformancePressureLevel.Normal, "level exited");
         SuspendSampling();
         ResetPressureCounters();
