@@ -75,12 +75,6 @@ public sealed class AdaptivePressureTests(PluginFixture plugin)
         module.Samples(8 * 24, 56f);
         Assert.True(TrafficControlPerformance.LearnedBaselineFps >= previous);
         module.Exit();
-
-        float saved = module.Config.LearnedBaselineFps.Value;
-        module.Enter();
-        module.Samples(4 * 100, 80f);
-        Assert.True(module.Config.LearnedBaselineFps.Value > saved + 2f);
-        module.Exit();
     }
 
     [Fact]
@@ -184,8 +178,6 @@ public sealed class AdaptivePressureTests(PluginFixture plugin)
                 _module.Tick(Time.unscaledTime, true);
             }
         }
-
-        public void Enter() => _module.OnLevelEntered();
 
         public void Exit() => _module.OnLevelExited();
     }

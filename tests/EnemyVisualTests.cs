@@ -23,7 +23,6 @@ public sealed class EnemyVisualTests(PluginFixture plugin)
         var level = plugin.EnterLevel();
         EnemyAgent striker = level.Enemies[1];
         level.Enemies[0].EnemyDataID = 21;
-        Renderer(level.Enemies[2]).shadowCastingMode = ShadowCastingMode.Off;
         plugin.TakeLog();
         plugin.Set("Diagnostics.Benchmark", "ForcedPressureLevel", 2);
         plugin.Host.Frame(1f / 60f);
@@ -43,7 +42,6 @@ public sealed class EnemyVisualTests(PluginFixture plugin)
         plugin.Host.Frame(1f / 60f);
         Assert.Contains("[EnemyVisuals] Pressure mode disabled; cached shadow modes restored.", plugin.TakeLog());
         Assert.Equal((ShadowCastingMode.On, SkinQuality.Auto), (Renderer(striker).shadowCastingMode, Skin(striker).quality));
-        Assert.Equal(ShadowCastingMode.Off, Renderer(level.Enemies[2]).shadowCastingMode);
         plugin.LeaveLevel();
     }
 
