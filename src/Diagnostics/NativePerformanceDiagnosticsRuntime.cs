@@ -203,11 +203,10 @@ internal static class NativePerformanceDiagnosticsPatches
 internal static class NativePerformanceDiagnosticsRuntime
 {
     /// <summary>
-    /// One slot per NativeDiagnosticProbe value; the enum must stay within 13 entries or EndProbe
-    /// will index out of range.
+    /// One slot per NativeDiagnosticProbe value, sized by its Count.
     /// </summary>
-    private static readonly long[] ProbeCalls = new long[13];
-    private static readonly long[] ProbeElapsedTicks = new long[13];
+    private static readonly long[] ProbeCalls = new long[(int)NativeDiagnosticProbe.Count];
+    private static readonly long[] ProbeElapsedTicks = new long[(int)NativeDiagnosticProbe.Count];
     /// <summary>
     /// These dictionaries are not synchronised; they are used from Harmony callbacks and snapshot
     /// readers, which expects all of them on one thread.
