@@ -320,7 +320,7 @@ internal static class VegetationOptimizationRuntime
         TrafficControlPerformance.IsCritical
             ? s_config?.VegetationCriticalHiddenUpdateHz.Value ?? 1f
             : s_config?.VegetationHighHiddenUpdateHz.Value ?? 2f,
-        MaximumAccumulatedDeltaTime,
+        0.25f,
         60f);
 
     private static float RemoteUpdateHz => ClampHz(
