@@ -226,7 +226,7 @@ public static class TrafficControlPerformance
     /// </summary>
     private static void EnsureFrameBudgets()
     {
-        int frame = UnityEngine.Time.frameCount;
+        int frame = Time.frameCount;
         if (_budgetFrame == frame)
         {
             return;

@@ -25,7 +25,7 @@ namespace PerformanceTrafficControl.Diagnostics
         private readonly MetricAccumulator _cpuMilliseconds=new MetricAccumulator(MetricCapacity);
         private readonly MetricAccumulator _gpuMilliseconds=new MetricAccumulator(MetricCapacity);
         private Il2CppStructArray<FrameTiming> _frameTimings=null;
-        private PerformanceTrafficControl.Core.TrafficControlConfig _config=null;
+        private TrafficControlConfig _config=null;
         private float _windowStartedAt=0f;
         private float _nextReportAt=0f;
         private int _frameCount=0;

@@ -36,7 +36,7 @@ internal static class FogOptimizationRuntime
     /// Both Active and ApplyQuality read the critical flag, so the non-critical branches in
     /// ApplyQuality are reached only if the flag changes between those reads.
     /// </summary>
-    internal static bool Active => Enabled && s_levelActive && PerformanceTrafficControl.Api.TrafficControlPerformance.IsCritical;
+    internal static bool Active => Enabled && s_levelActive && TrafficControlPerformance.IsCritical;
 
     /// <summary>
     /// Handlers are added and never removed, so calling this more than once runs each handler once
@@ -45,7 +45,7 @@ internal static class FogOptimizationRuntime
     internal static void Configure(TrafficControlConfig config)
     {
         s_config = config;
-        PerformanceTrafficControl.Api.TrafficControlPerformance.PressureChanged += OnPressureChanged;
+        TrafficControlPerformance.PressureChanged += OnPressureChanged;
         config.FogOptimizationEnabled.SettingChanged += (_, _) => ReapplySettings();
         config.FogHighVolumeUpdateHz.SettingChanged += (_, _) => ReapplySettings();
         config.FogCriticalVolumeUpdateHz.SettingChanged += (_, _) => ReapplySettings();
@@ -204,8 +204,8 @@ internal static class FogOptimizationRuntime
     }
 
     private static void OnPressureChanged(
-        PerformanceTrafficControl.Api.PerformancePressureLevel previous,
-        PerformanceTrafficControl.Api.PerformancePressureLevel current)
+        PerformancePressureLevel previous,
+        PerformancePressureLevel current)
     {
         ResetCadence();
         ApplyQualityToCurrent();
